@@ -100,7 +100,7 @@ public sealed class BootFlashPanel : UserControl
     {
         var kind = msg.StartsWith("TX", StringComparison.Ordinal) || msg.StartsWith("RX", StringComparison.Ordinal)
             ? LogKind.Data
-            : msg.Contains("ошибка", StringComparison.OrdinalIgnoreCase)
+            : msg.IndexOf("ошибка", StringComparison.OrdinalIgnoreCase) >= 0
                 ? LogKind.Error
                 : LogKind.Info;
         // Link log events may arrive from non-UI threads, so the append is marshalled to the UI
@@ -593,11 +593,11 @@ public sealed class BootFlashPanel : UserControl
     private List<byte> ParseLineAddresses(string text)
     {
         var set = new SortedSet<byte>();
-        foreach (var raw in text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0))
         {
-            if (raw.Contains('-', StringComparison.Ordinal))
+            if (raw.IndexOf('-') >= 0)
             {
-                var parts = raw.Split('-', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var parts = raw.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 if (parts.Length != 2 || !byte.TryParse(parts[0], out var from) || !byte.TryParse(parts[1], out var until))
                     throw new Exception($"Неверный диапазон: «{raw}»");
                 // A reversed range such as 8-1 is accepted and swapped. Duplicates collapse in the
@@ -867,7 +867,7 @@ public sealed class BootFlashPanel : UserControl
             // 128-byte pages gives n = 224. That yields 224 * 6 + 2300 = 3644 ms, and the log
             // shows "~1.3 s".
             var n = Math.Max(1, (int)(BsrCommands.AppEnd / (uint)BsrCommands.PageSize));
-            var eraseTimeout = Math.Clamp(n * 6 + 2300, 2500, 12000);
+            var eraseTimeout = Math.Min(12000, Math.Max(2500, n * 6 + 2300));
             AppendLog($"Erase (~{n * 6 / 1000.0:0.0} с)...", LogKind.Warn);
             var eraseOk = false;
             // QuietIo is reset in finally, so a failed or cancelled erase does not leave the link
@@ -1011,11 +1011,11 @@ public sealed class BootFlashPanel : UserControl
         // timeoutMs. On timeout the partial buffer is returned, and it may be empty, so
         // DescribeAck can report what did arrive.
         var buffer = new List<byte>(32);
-        var sw = Environment.TickCount64;
-        while (Environment.TickCount64 - sw < timeoutMs)
+        var sw = Environment.TickCount;
+        while (Environment.TickCount - sw < timeoutMs)
         {
             ct.ThrowIfCancellationRequested();
-            var wait = (int)Math.Min(250, Math.Max(40, timeoutMs - (Environment.TickCount64 - sw)));
+            var wait = (int)Math.Min(250, Math.Max(40, timeoutMs - (Environment.TickCount - sw)));
             var part = await _link!.ReceiveAsync(32, wait, ct);
             if (part.Length == 0) continue;
             buffer.AddRange(part);
