@@ -91,7 +91,6 @@ class Sensor:
             self.live[i] = (self.base[i] + car + random.randint(-2, 2)) & 0xFFFF
 
     def handle(self, frame):
-        """Returns the reply bytes, or None for no reply."""
         cmd = frame[2]
         if self.mode == "app":
             return self.app_command(cmd, frame)
@@ -235,10 +234,7 @@ def main():
             readable = select.select(watch, [], [], 0.02)[0]
             now = time.monotonic()
             if master in readable:
-                try:
-                    line.receive(os.read(master, 4096), now)
-                except BlockingIOError:
-                    pass
+                line.receive(os.read(master, 4096), now)
             if stdin is not None and stdin in readable:
                 chunk = os.read(stdin, 4096)
                 if not chunk:

@@ -5,7 +5,7 @@ namespace Dip2Tool.Net;
 
 /// <summary>
 /// IByteLink over a COM port, 8N1. Reads by polling the receive buffer, so it does not rely on
-/// the DataReceived event.
+/// the DataReceived event. The waits resume off the UI thread, so Log is raised there too.
 /// </summary>
 public sealed class SerialLink : IByteLink
 {
@@ -64,7 +64,7 @@ public sealed class SerialLink : IByteLink
         if (!QuietIo)
             Log?.Invoke("TX " + HexUtil.ToHex(data));
         if (PostWriteMs > 0)
-            await Task.Delay(PostWriteMs, ct);
+            await Task.Delay(PostWriteMs, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -94,7 +94,7 @@ public sealed class SerialLink : IByteLink
                 {
                     break;
                 }
-                await Task.Delay(PollMs, ct);
+                await Task.Delay(PollMs, ct).ConfigureAwait(false);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -111,8 +111,8 @@ public sealed class SerialLink : IByteLink
     public async Task<byte[]> TransactAsync(byte[] tx, int maxRx, int timeoutMs,
         CancellationToken ct = default, int minResponseLength = 0)
     {
-        await SendAsync(tx, ct);
-        return await ReceiveAsync(maxRx, timeoutMs, ct, minResponseLength);
+        await SendAsync(tx, ct).ConfigureAwait(false);
+        return await ReceiveAsync(maxRx, timeoutMs, ct, minResponseLength).ConfigureAwait(false);
     }
 
     private SerialPort OpenPort() =>
