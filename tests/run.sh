@@ -18,5 +18,6 @@ fi
 out=tests/bin/Release/net48
 dotnet build tests/Dip2Tool.Tests.csproj -c Release -nologo -v q
 gcc -shared -fPIC -O2 -o "$out/libptyfix.so" stubs/ptyfix.c -ldl
-runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe)
+packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 LD_PRELOAD="$PWD/$out/libptyfix.so" xvfb-run -a mono "$runner" "$out/Dip2Tool.Tests.dll" -parallel none
