@@ -195,6 +195,15 @@ sealed class App : IDisposable
         WaitText("ПОРТ ОТКРЫТ: " + line.Port);
     }
 
+    /// <summary>Opens the port and connects sensor 1's bootloader by command.</summary>
+    public void ConnectBoot(Line line)
+    {
+        Open(line);
+        Tab("Бутлоадер");
+        Click("Подключить бутлоадер");
+        WaitText("Boot: OK  v2");
+    }
+
     public void Dispose()
     {
         Form.Close();

@@ -151,10 +151,7 @@ public class JobTests
     {
         using var line = new Line(1, 3);
         using var app = new App();
-        app.Open(line);
-        app.Tab("Бутлоадер");
-        app.Click("Подключить бутлоадер");
-        app.WaitText("Boot: OK  v2");
+        app.ConnectBoot(line);
         Assert.True(app.Shows("МК: ATmega328P, страница 128 B, app до 0x7000"));
         var identifies = line.Count("rx FF 01 B0");
         Ui.WaitUntil(() => line.Count("rx FF 01 B0") > identifies, "keep-alive", 4000);
@@ -172,10 +169,7 @@ public class JobTests
     {
         using var line = new Line(1);
         using var app = new App();
-        app.Open(line);
-        app.Tab("Бутлоадер");
-        app.Click("Подключить бутлоадер");
-        app.WaitText("Boot: OK  v2");
+        app.ConnectBoot(line);
         app.Find<Button>("Обзор…").Parent.Controls[0].Text = Hex.Firmware();
         app.ClickAnswering("Прошить", "Yes");
         app.WaitText("Прошивка завершена успешно.", 30000);
@@ -211,10 +205,7 @@ public class JobTests
     {
         using var line = new Line(1);
         using var app = new App();
-        app.Open(line);
-        app.Tab("Бутлоадер");
-        app.Click("Подключить бутлоадер");
-        app.WaitText("Boot: OK  v2");
+        app.ConnectBoot(line);
         app.ClickAnswering("Отключить", "Yes");
         app.WaitText("Бутлоадер отключен.");
         Assert.True(app.Shows("Boot: отключен"));

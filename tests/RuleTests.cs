@@ -88,10 +88,7 @@ public class RuleTests
     {
         using var line = new Line(1);
         using var app = new App();
-        app.Open(line);
-        app.Tab("Бутлоадер");
-        app.Click("Подключить бутлоадер");
-        app.WaitText("Boot: OK  v2");
+        app.ConnectBoot(line);
         var hexPath = app.Find<Button>("Обзор…").Parent.Controls[0];
 
         hexPath.Text = Path.Combine(Path.GetTempPath(), "нет-такого.hex");
