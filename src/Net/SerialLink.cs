@@ -42,11 +42,8 @@ public sealed class SerialLink : IByteLink
 
     public void FlushRx()
     {
-        if (!IsConnected) return;
-        _port!.DiscardInBuffer();
-        var stale = _port.BytesToRead;
-        if (stale > 0)
-            _port.Read(new byte[stale], 0, stale);
+        if (IsConnected)
+            _port!.DiscardInBuffer();
     }
 
     public async Task SendAsync(byte[] data, CancellationToken ct = default)
