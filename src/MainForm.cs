@@ -559,7 +559,7 @@ public sealed class MainForm : Form
         {
             AutoSize = true,
             ColumnCount = 6,
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top,
         };
         for (var i = 0; i < 6; i++)
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));

@@ -158,6 +158,9 @@ sealed class App : IDisposable
     {
         var button = Find<Button>(text);
         Assert.True(button.Enabled, $"кнопка «{text}» недоступна");
+        var onScreen = button.RectangleToScreen(button.ClientRectangle);
+        for (var parent = button.Parent; parent != null; parent = parent.Parent)
+            Assert.True(parent.RectangleToScreen(parent.ClientRectangle).Contains(onScreen), $"кнопка «{text}» вне видимой части окна");
         button.PerformClick();
     }
 

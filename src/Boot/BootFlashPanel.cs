@@ -178,7 +178,7 @@ public sealed class BootFlashPanel : UserControl
             Dock = DockStyle.Top,
             Padding = new Padding(8)
         };
-        var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false };
 
         var addrRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         addrRow.Controls.Add(new Label { Text = "Адрес:", AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
@@ -212,7 +212,7 @@ public sealed class BootFlashPanel : UserControl
             Dock = DockStyle.Top,
             Padding = new Padding(8)
         };
-        var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
+        var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, WrapContents = false };
 
         _btnConnectBoot = new Button { Text = "Подключить бутлоадер", AutoSize = true, Width = 180 };
         _btnConnectBoot.Click += BtnConnectBoot_Click;
