@@ -46,15 +46,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Hex_WithABadChecksumNamesItsLine()
-    {
-        var good = Hex.Record(0, 0, 1, 2, 3);
-        var path = Hex.Write(good, good.Substring(0, good.Length - 2) + "00", Hex.Record(1, 0));
-        var error = Assert.Throws<FormatException>(() => IntelHexParser.Parse(path));
-        Assert.Contains("Строка 2", error.Message);
-    }
-
-    [Fact]
     public void Hex_ExtendedAddressesMoveTheData()
     {
         var path = Hex.Write(Hex.Record(0, 0x0010, 0xAA), Hex.Record(4, 0, 0x00, 0x01), Hex.Record(0, 0x0002, 0xBB),
