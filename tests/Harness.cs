@@ -207,6 +207,22 @@ sealed class App : IDisposable
         WaitText("Boot: OK  v2");
     }
 
+    /// <summary>Points the boot panel at absent sensor 2 until a keep-alive goes out, then back at 1.</summary>
+    public void AwaitKeepAliveToAbsentSensor(Line line)
+    {
+        var address = Beside<NumericUpDown>("Адрес:");
+        address.Value = 2;
+        Ui.WaitUntil(() => line.Count("rx FF 02 B0") > 0, "keep-alive", 5000);
+        address.Value = 1;
+    }
+
+    /// <summary>The unanswered keep-alive finished before the boot log's last entry of the step.</summary>
+    public void AssertKeepAliveEndedBefore(string step)
+    {
+        var log = All<RichTextBox>().Single().Text;
+        Assert.InRange(log.IndexOf("Keep-alive: boot не ответил"), 0, log.LastIndexOf(step));
+    }
+
     public void Dispose()
     {
         Form.Close();

@@ -171,8 +171,10 @@ public class JobTests
         using var app = new App();
         app.ConnectBoot(line);
         app.Find<Button>("Обзор…").Parent.Controls[0].Text = Hex.Firmware();
+        app.AwaitKeepAliveToAbsentSensor(line);
         app.ClickAnswering("Прошить", "Yes");
         app.WaitText("Прошивка завершена успешно.", 30000);
+        app.AssertKeepAliveEndedBefore("Identify 0xB0...");
         Assert.True(app.Shows("Erase OK."));
         Assert.True(app.Shows("Verify OK."));
         Assert.Equal(3, line.Count("rx FF 01 B2"));
@@ -188,12 +190,13 @@ public class JobTests
     {
         using var line = new Line(1, 3);
         using var app = new App();
-        app.Open(line);
-        app.Tab("Бутлоадер");
+        app.ConnectBoot(line);
         app.Find<Button>("Обзор…").Parent.Controls[0].Text = Hex.Firmware();
         app.Find<Label>("1,2,3 или 1-8").Parent.Controls[1].Text = "3-1";
+        app.AwaitKeepAliveToAbsentSensor(line);
         app.ClickAnswering("Прошить линию", "Yes");
         app.WaitText("Линия: успешно 2, ошибок/пропусков 1.", 60000);
+        app.AssertKeepAliveEndedBefore("Линия RS-485:");
         Assert.True(app.Shows("[1,2,3]"));
         Assert.Equal(1, line.Count("mode 1 app"));
         Assert.Equal(1, line.Count("mode 3 app"));

@@ -435,7 +435,6 @@ public sealed class BootFlashPanel : UserControl
         _keepAliveTimer.Tick -= KeepAlive_Tick;
         _keepAliveTimer.Dispose();
         _keepAliveTimer = null;
-        _keepAliveBusy = false;
     }
 
     private async void KeepAlive_Tick(object? sender, EventArgs e)
@@ -687,6 +686,8 @@ public sealed class BootFlashPanel : UserControl
         SetBusy(true);
         _progress.Value = 0;
         StopKeepAlive();
+        for (var i = 0; i < 50 && _keepAliveBusy; i++)
+            await Task.Delay(20, ct);
         // Line mode always enters boot by command, because a manual reset is not possible for
         // several sensors in turn. It also resets to the default profile so that each sensor's
         // Identify applies its own.
