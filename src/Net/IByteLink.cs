@@ -36,7 +36,7 @@ public interface IByteLink : IDisposable
 
     /// <summary>Send-then-receive.</summary>
     Task<byte[]> TransactAsync(byte[] tx, int maxRx, int timeoutMs,
-        CancellationToken ct = default, int minBytes = 0);
+        CancellationToken ct = default, int minResponseLength = 0);
 
     /// <summary>
     /// Discards pending received bytes so stale data is not read as a reply.
