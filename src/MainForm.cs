@@ -56,7 +56,7 @@ public sealed class MainForm : Form
     private Button _btnReadSettings = null!;
     private Button _btnWriteSettings = null!;
     private TextBox _txtServiceLog = null!;
-    private Dip2Tool.Boot.BootFlashPanel _bootPanel = null!;
+    private BootFlashPanel _bootPanel = null!;
     private TabControl _tabs = null!;
     /// <summary>
     /// Last status parsed from the device. WriteSettingsAsync starts from this, so fields that have
