@@ -345,14 +345,13 @@ public sealed class BootFlashPanel : UserControl
         var bottom = new Button { Text = "Очистить", Dock = DockStyle.Bottom, Height = 28 };
         bottom.Click += (_, _) => _txtLog.Clear();
 
-        var txtLog = new RichTextBox
+        _txtLog = new RichTextBox
         {
             Dock = DockStyle.Fill,
             ReadOnly = true,
             Font = new Font("Consolas", 9f),
             BackColor = Color.WhiteSmoke
         };
-        _txtLog = txtLog;
         panel.Controls.Add(_txtLog);
         panel.Controls.Add(bottom);
         return panel;
@@ -941,7 +940,7 @@ public sealed class BootFlashPanel : UserControl
                 ct.ThrowIfCancellationRequested();
                 var (flashAddr, page) = pages[i];
                 byte[]? data = null;
-                for (var rrep = 1; rrep <= 5; rrep++)
+                for (var attempt = 1; attempt <= 5; attempt++)
                 {
                     // сбрасываем RX перед каждым новым чтением
                     _link.FlushRx();
@@ -950,8 +949,8 @@ public sealed class BootFlashPanel : UserControl
                     // leaves room for leading junk before the frame that TryParseReadPage scans
                     // past.
                     var respLen = 3 + BsrCommands.PageSize + 2;
-                    var rx2 = await _link.TransactAsync(readCmd, respLen + 16, 3000, ct, minResponseLength: respLen);
-                    if (TryParseReadPage(rx2, out data) && data!.Length == BsrCommands.PageSize)
+                    var rx = await _link.TransactAsync(readCmd, respLen + 16, 3000, ct, minResponseLength: respLen);
+                    if (TryParseReadPage(rx, out data) && data.Length == BsrCommands.PageSize)
                         break;
                     data = null;
                     verifyRepeats++;
@@ -968,7 +967,6 @@ public sealed class BootFlashPanel : UserControl
                         throw new Exception($"Verify mismatch @ 0x{flashAddr + b:X5}");
                 }
                 _progress.Value = i + 1;
-                data = null;
             }
             if (verifyRepeats > 0)
                 AppendLog($"Verify: {verifyRepeats} повтор(ов) дочитывания COM — данные совпали.", LogKind.Ok);
@@ -1012,11 +1010,11 @@ public sealed class BootFlashPanel : UserControl
         // timeoutMs. On timeout the partial buffer is returned, and it may be empty, so
         // DescribeAck can report what did arrive.
         var buffer = new List<byte>(32);
-        var sw = Environment.TickCount;
-        while (Environment.TickCount - sw < timeoutMs)
+        var start = Environment.TickCount;
+        while (Environment.TickCount - start < timeoutMs)
         {
             ct.ThrowIfCancellationRequested();
-            var wait = (int)Math.Min(250, Math.Max(40, timeoutMs - (Environment.TickCount - sw)));
+            var wait = Math.Min(250, Math.Max(40, timeoutMs - (Environment.TickCount - start)));
             var part = await _link!.ReceiveAsync(32, wait, ct);
             if (part.Length == 0) continue;
             buffer.AddRange(part);
